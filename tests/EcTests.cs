@@ -29,7 +29,8 @@ namespace Tests
             ec.Send("hello");
             Assert.Equal("", ec.ReadPort());
             ec.Open();
-            Assert.Equal("\0\0\0\0\0", ec.ReadPort());
+            ec.Send("world");
+            Assert.Equal("world", ec.ReadPort());
             ec.Close();
         }
     }
