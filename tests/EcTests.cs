@@ -33,5 +33,27 @@ namespace Tests
             Assert.Equal("world", ec.ReadPort());
             ec.Close();
         }
+
+        [Fact]
+        public void ReadGivesWhatWasReceived()
+        {
+            EC ec = new EC();
+            ec.Open();
+            ec.ReadBufferSize = 100;
+            Assert.Equal("", ec.ReadPort());
+            ec.Send("hello");
+            Assert.Equal("hello", ec.ReadPort());
+            ec.Send(new string('x', 70));
+            Assert.Equal(new string('x', 64), ec.ReadPort());
+
+            ec.Send("hi");
+            byte[] buffer = new byte[64];
+            int count = 0;
+            Assert.True(ec.Read(ref buffer, 0, ref count));
+            Assert.Equal(2, count);
+            Assert.False(ec.Read(ref buffer, 0, ref count));
+            Assert.Equal(0, count);
+            ec.Close();
+        }
     }
 }

@@ -39,8 +39,7 @@ namespace ZenvoLix
         /// <returns>成功失败</returns>
         public static bool CallFunction(ref _PARAMS_RW_INFO managedObj, Boolean RW)
         {
-            // Stays false unless a write succeeds; a successful read only updates managedObj and
-            // does not change this value.
+            // Stays false unless the native write or read succeeds.
             Boolean retVale = false;
             if (RW)
             {
@@ -66,7 +65,10 @@ namespace ZenvoLix
                 // The native function fills the block itself, so managedObj's contents are not
                 // copied in before a read.
                 if (ZenvoLix.EC.RWData(RW, pnt))
+                {
                     managedObj = (_PARAMS_RW_INFO)Marshal.PtrToStructure(pnt, typeof(_PARAMS_RW_INFO));
+                    retVale = true;
+                }
                 else
                     retVale = false;
                 Marshal.FreeHGlobal(pnt);
@@ -94,16 +96,17 @@ namespace ZenvoLix
             String recData = "";
             if (IsOpen)
             {
-                // Fixed 64 KiB scratch buffer. ReadBufferSize decides how many bytes are decoded,
-                // so it must not exceed 65535.
+                // Fixed 64 KiB scratch buffer; a successful read replaces it with the 64-byte
+                // data array.
                 byte[] buffer = new byte[65535];
+                int count = ReadBufferSize;
                 try
                 {
                     // Exceptions other than TimeoutException pass up to the caller.
-                    this.Read(ref buffer, 0, ReadBufferSize);
-                    // The decoded length comes from ReadBufferSize, not from what the native read
-                    // reported. With a size of 0 the result is an empty string.
-                    recData = System.Text.Encoding.ASCII.GetString(buffer, 0, ReadBufferSize);
+                    this.Read(ref buffer, 0, ref count);
+                    // Decodes the bytes that the native read reported, at most ReadBufferSize of
+                    // them. With a size of 0, or nothing read, the result is an empty string.
+                    recData = System.Text.Encoding.ASCII.GetString(buffer, 0, Math.Min(count, ReadBufferSize));
                 }
                 catch (TimeoutException) { }
             }
@@ -115,20 +118,19 @@ namespace ZenvoLix
         /// </summary>
         /// <param name="buffer">缓存</param>
         /// <param name="offset">缓存偏移量</param>
-        /// <param name="count">总数量</param>
-        /// <returns>总是返回true</returns>
-        public bool Read(ref byte[] buffer, int offset, int count)
+        /// <param name="count">总数量；返回实际读到的数量</param>
+        /// <returns>成功失败</returns>
+        public bool Read(ref byte[] buffer, int offset, ref int count)
         {
             // A new struct is used on each call, so nothing from an earlier read or write remains
             // in it.
             _PARAMS_RW_INFO pRWInfo = new _PARAMS_RW_INFO();
             pRWInfo.Data = buffer;
-            CallFunction(ref pRWInfo, false);
+            bool ret = CallFunction(ref pRWInfo, false);
             buffer = pRWInfo.Data;
-            // The assignment only changes the local parameter, so the caller's count stays as it
-            // was.
+            // The caller gets the count that the native read reported, 0 when it failed.
             count = pRWInfo.dwRWSize;
-            return true;
+            return ret;
         }
         /// <summary>
         /// 写数据
@@ -142,8 +144,8 @@ namespace ZenvoLix
             byte[] datas = new byte[64];
             // ASCII encoding: characters above 0x7F are sent as '?'.
             pRWInfo.Data = System.Text.Encoding.ASCII.GetBytes(buffer);
-            // Holds the full string length, even when more than 64 characters were cut off below.
-            pRWInfo.dwRWSize = buffer.Length;
+            // Holds the string length, at most the 64 bytes that are sent.
+            pRWInfo.dwRWSize = Math.Min(buffer.Length, 64);
             for (int i = 0; i < 64; i++)
             {
                 if (i < buffer.Length)
