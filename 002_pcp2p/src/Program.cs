@@ -196,12 +196,11 @@ namespace pcp2p
                 if (handle < data1.Length && data1[handle] == 0xd1) {                                                                //응답완료                    
                     // A frame that is still short returns an empty string but leaves lastRecive
                     // set, so later calls can add the rest.
-                    if (data1.Length > handle + 4 && data1[handle + 2] + 4 <= data1.Length) {
+                    if (data1.Length > handle + 4 && handle + data1[handle + 2] + 4 <= data1.Length) {
 
                     temp = "";
                     // Only a d1 01 header followed by type 0x54 with 0x02, or type 0x55 with 0x00
-                    // or 0x01, is read. Any other header returns an empty string and keeps the
-                    // buffer.
+                    // or 0x01, is read. Any other header returns an empty string.
                     if ((data1[handle] == 0xd1 && data1[handle + 1] == 0x01 && data1[handle + 3] == 0x54 && data1[handle + 4] == 0x02) || (data1[handle] == 0xd1 && data1[handle + 1] == 0x01 && data1[handle + 3] == 0x55 && data1[handle + 4] == 0x00) || (data1[handle] == 0xd1 && data1[handle + 1] == 0x01 && data1[handle + 3] == 0x55 && data1[handle + 4] == 0x01)) {
                         // Copies from handle + 5 up to handle + length + 3. For a frame built by
                         // command_Click the result therefore starts with the two language bytes
@@ -209,10 +208,9 @@ namespace pcp2p
                         for (k = handle + 5; k < (handle + data1[handle + 2] + 4) && k < data1.Length; k++) {
                             temp = temp + (char)(data1[k]);
                         }
-                        // Only a recognised reply clears the buffer. Otherwise the next call puts
-                        // these bytes in front of the new ones again.
-                        lastRecive = "";
                     }
+                    // A whole frame clears the buffer, whether its header was recognised or not.
+                    lastRecive = "";
                     
 	                return temp;
                 }
@@ -276,10 +274,14 @@ namespace pcp2p
                 //문자 수만큼 16진수 문자열로 변환
                 string value_temp = "";
                 // A character below 0x100 gives two hex digits; a higher code gives four, which is
-                // two bytes.
+                // two bytes, and both lengths count the second one too.
                 for (int i = 0; i < a.Length; i++) {
                     int ii = (int)(a[i]);
                     value_temp += IntTo2byteHex(ii);
+                    if (ii > 0xff) {
+                        data_length++;
+                        data_length2++;
+                    }
                 }
 
                 // For "hi" the frame is "fe09d101055402656e6869". Here 09 counts the nine bytes
