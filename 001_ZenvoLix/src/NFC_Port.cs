@@ -796,12 +796,12 @@ namespace ZenvoLix
         /// <returns></returns>
         private String parser_KEY(String stream)
         {
-            // Only the first '[' and the first ']' are looked at; later pairs in the stream are
-            // ignored.
+            // Only the first '[' and the first ']' after it are looked at; later pairs in the stream
+            // are ignored.
             int last_index = stream.IndexOf(']');
             int begin_index = stream.IndexOf('[');
             if (last_index < begin_index)
-                last_index = stream.Substring(begin_index).IndexOf('[');
+                last_index = stream.IndexOf(']', begin_index);
             String ret = "";
             // Accepts one or more characters between the brackets.
             if ((begin_index >= 0x00) && (last_index >= 0x00) && (last_index > begin_index) && (last_index - begin_index > 0x01))
@@ -1010,7 +1010,7 @@ namespace ZenvoLix
             int last_index = stream.IndexOf(']');
             int begin_index = stream.IndexOf('[');
             if (last_index < begin_index)
-                last_index = stream.Substring(begin_index).IndexOf('[');
+                last_index = stream.IndexOf(']', begin_index);
             String ret = "";
             // Needs more than 7 characters between the brackets, which rules out short replies
             // such as two-character keys.
