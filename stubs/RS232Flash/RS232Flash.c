@@ -1,4 +1,4 @@
-/* Stand-in for the vendor's RS232Flash.dll, the EC device DLL that EC (001_ZenvoLix/src/EC.cs)
+/* Stand-in for the vendor's RS232Flash.dll, the EC device DLL that EC (ZenvoLix/src/EC.cs)
  * calls; it is not the vendor's code. It keeps the packets written and hands them back, oldest
  * first, as the device's replies. Built by gcc into RS232Flash.dll.so. */
 typedef struct
