@@ -37,7 +37,7 @@ namespace pcp2p
         {
             int len = cmd.Length;
 
-            byte[] aRRunit = null;           //장치로 송신할 정수 배열
+            byte[] sendBytes = null;           //장치로 송신할 정수 배열
 
             //송신할 정수 배열과 그 자리를 공유하므로 먼저 지운다.
             lastRecive = "";
@@ -47,35 +47,35 @@ namespace pcp2p
 
             //시리얼 장치로 송신할 정수배열 완성
             if ((len % 2) == 0) {
-                aRRunit = new byte[(len / 2) + 1];
+                sendBytes = new byte[(len / 2) + 1];
 
                 // The counter is cast to byte, so values above 255 wrap.
-                aRRunit[0] = (byte)(cmdCounter);
+                sendBytes[0] = (byte)(cmdCounter);
                 for (int i = 0; i < len; i += 2) {
-                    aRRunit[i / 2 + 1] = (byte)(Byte.Parse(cmd.Substring(i, 2), System.Globalization.NumberStyles.AllowHexSpecifier));
+                    sendBytes[i / 2 + 1] = Byte.Parse(cmd.Substring(i, 2), System.Globalization.NumberStyles.AllowHexSpecifier);
                 }
             }
             else {
                 // Odd-length input returns null, but the buffer has already been cleared and the
                 // counter increased.
-                return aRRunit;
+                return sendBytes;
             }
 
-            StringBuilder tt1 = new StringBuilder((int)(aRRunit.Length * (hexPrefix.Length + 2 + delimiter.Length)));
-            foreach (byte t in aRRunit) {
+            StringBuilder shownCommand = new StringBuilder(sendBytes.Length * (hexPrefix.Length + 2 + delimiter.Length));
+            foreach (byte t in sendBytes) {
                 if (t == 13) {           //전송했다는 화면 디버그를 위한(화면상 \r뒤에 curser back을 한다)
-                    tt1.Append("\\r");   //\r16진법 값이 msgbox에는 뜨지 않고 console.printline에는 뜸
-                    tt1.Append(delimiter);
+                    shownCommand.Append("\\r");   //\r16진법 값이 msgbox에는 뜨지 않고 console.printline에는 뜸
+                    shownCommand.Append(delimiter);
                 }
                 else if (t == 10) {
-                    tt1.Append("\\n");
-                    tt1.Append(delimiter);
+                    shownCommand.Append("\\n");
+                    shownCommand.Append(delimiter);
                 }
                 else {
-                    tt1.Append(string.Format("{0}{1:X2}{2}", hexPrefix, t, delimiter));
+                    shownCommand.Append(string.Format("{0}{1:X2}{2}", hexPrefix, t, delimiter));
                 }
             }
-            return aRRunit;
+            return sendBytes;
         }
 
         //////////////////       변환 여러 가지       //////////////////
@@ -150,10 +150,9 @@ namespace pcp2p
                 // lastRecive keeps earlier bytes as "I:" plus " xx" for each byte, so each byte
                 // takes 3 characters after a 2-character prefix. "I: d1 01" gives (8 - 2) / 3 = 2
                 // bytes, with the hex digits starting at offsets 3 and 6.
-                int tt1 = (lastRecive.Length - 2) / 3;          //명령 수신자료 3개의 자리를 쓰는 데 한 자리를 offset을 만든 1을 더해준다
-                int tt1_1 = tt1 + data0.Length;
-                data1 = new byte[tt1_1];
-                for (int i = 0; i < tt1; i++) {
+                int keptCount = (lastRecive.Length - 2) / 3;          //명령 수신자료 3개의 자리를 쓰는 데 한 자리를 offset을 만든 1을 더해준다
+                data1 = new byte[keptCount + data0.Length];
+                for (int i = 0; i < keptCount; i++) {
                     int offset = (i * 3) + 3;
                     if (lastRecive[offset] >= 0x61 && lastRecive[offset] <= 0x66)
                         data1[i] = (byte)(lastRecive[offset] - 0x61 + 10);
@@ -174,7 +173,7 @@ namespace pcp2p
                     temp = temp + " " + IntTo2byteHex(data1[i]);
                 }
                 for (h = 0; h < data0.Length; h++) {                 //명령문자열이 붙음
-                    data1[tt1 + h] = data0[h];          
+                    data1[keptCount + h] = data0[h];          
                     temp = temp + " " + IntTo2byteHex(data0[h]);
                 }
             }
@@ -249,9 +248,9 @@ namespace pcp2p
         //문자열 명령으로 변환
         //contentStr : 송신할 내용
         public byte[] command_Click(string contentStr) {
-            string a = "";
+            string part = "";
 
-            byte[] aRRunit = null;         //장치로 송신할 정수 배열
+            byte[] sendBytes = null;         //장치로 송신할 정수 배열
 
             int total = contentStr.Length;
             int index = 0;
@@ -262,11 +261,11 @@ namespace pcp2p
                     num = total;
                 }
 
-                a = contentStr.Substring(index, num);
+                part = contentStr.Substring(index, num);
 
                 //보낼 자료 크기: 데이타길이 + 4(실제 장치의 응답길이)
                 //데이타길이
-                int data_length = a.Length + 3;
+                int data_length = part.Length + 3;
 
                 //송신정수 총길이
                 int data_length2 = data_length + 4;
@@ -275,10 +274,10 @@ namespace pcp2p
                 string value_temp = "";
                 // A character below 0x100 gives two hex digits; a higher code gives four, which is
                 // two bytes, and both lengths count the second one too.
-                for (int i = 0; i < a.Length; i++) {
-                    int ii = (int)(a[i]);
-                    value_temp += IntTo2byteHex(ii);
-                    if (ii > 0xff) {
+                for (int i = 0; i < part.Length; i++) {
+                    int code = part[i];
+                    value_temp += IntTo2byteHex(code);
+                    if (code > 0xff) {
                         data_length++;
                         data_length2++;
                     }
@@ -292,12 +291,12 @@ namespace pcp2p
                 // frame is 101 (0x65).
                 cmdCounter = 100;
 
-                aRRunit = SendCommand(frame);
+                sendBytes = SendCommand(frame);
                 index += num;
                 total -= num;
                 break;
             }
-            return aRRunit;
+            return sendBytes;
         }
     }
 }
