@@ -254,7 +254,7 @@ namespace pcp2p
 
             int total = contentStr.Length;
             int index = 0;
-            // With 238 characters, 238 + 3 + 4 = 245, so both length fields still fit in one byte.
+            // With 238 characters below 0x100, 238 + 3 + 4 = 245, so both length fields fit in one byte.
             int num = 238;                  //최대송신량
             while (total > 0) {
                 if (num > total) {
