@@ -78,14 +78,6 @@ namespace ZenvoLix
             catch (System.IO.IOException) { }
             catch (UnauthorizedAccessException) { }
             catch (Exception) { }
-
-            if (_serialPort != null && _serialPort.IsOpen)
-            {
-                string parity = _serialPort.Parity.ToString().Substring(0, 1);//校验位
-                string handshake = _serialPort.Handshake.ToString();         //流控制
-                
-                Handshake set_status = _serialPort.Handshake;
-            }
         }
 
         /// <summary>

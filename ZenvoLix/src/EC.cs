@@ -50,7 +50,7 @@ namespace ZenvoLix
                 pnt = Marshal.AllocHGlobal(size);
                 // The struct is copied into unmanaged memory because the native function takes a
                 // raw pointer, not a managed object.
-                Marshal.StructureToPtr((object)managedObj, pnt, true);
+                Marshal.StructureToPtr(managedObj, pnt, true);
                 retVale = ZenvoLix.EC.RWData(RW,pnt);
                 // The unmanaged block is freed right after the call, so the native side must not
                 // keep the pointer.
