@@ -338,10 +338,8 @@ namespace ZenvoLix
         public string read_14443a_M(string Block)
         {
             string uid = "";
-            string block;
             string t14443a_select_flags = "00";
             string ret = "";
-            block = Block;
             /*Type A HS command*/
             Send("0108000304FD0000", 100);
             /*starts communication with an ISO/IEC 14443 Type A tag*/
@@ -359,12 +357,12 @@ namespace ZenvoLix
             /*write SELECT_FLAGS to the command buffer*/
             Send("010E000304C0" + t14443a_select_flags + "0000", 100);
             /*write BLOCK to the command buffer*/
-            Send("010F000304C160" + block + uid + "0000", 100);
+            Send("010F000304C160" + Block + uid + "0000", 100);
             /*send command to ICODE SLI-X 4K PICC with encry inside*/
             Send("010C000304C23D6E98990000", 200);
             // This is the only reply returned; the replies to all earlier steps are drained and
             // discarded.
-            ret = SendForUID("010A000304C830" + block + "0000", 200);
+            ret = SendForUID("010A000304C830" + Block + "0000", 200);
             return ret;
         }
         /// <summary>
@@ -375,9 +373,7 @@ namespace ZenvoLix
         private string write_14443a_m(string Block, string Data)
         {
             string uid = "";
-            string block;
             string t14443a_select_flags = "00";
-            block = Block;
             // Unlike the read variant, this one runs the plain Type A setup and fetches the ID
             // before the high-speed sequence.
             Send("010C00030410002101090000", 100);
@@ -397,12 +393,12 @@ namespace ZenvoLix
             /*write SELECT_FLAGS to the command buffer*/
             Send("010E000304C0" + t14443a_select_flags + "0000", 100);
             /*write BLOCK to the command buffer*/
-            Send("010F000304C160" + block + uid + "0000", 100);
+            Send("010F000304C160" + Block + uid + "0000", 100);
             /*send command to ICODE SLI-X 4K PICC with encry inside*/
             Send("010C000304C23D6E98990000", 100);
             // Data goes in a second frame after the write command, so the two sends must stay in
             // this order.
-            Send("010A000304C8A0" + block + "0000", 100);
+            Send("010A000304C8A0" + Block + "0000", 100);
             Send("0118000304C8" + Data + "0000", 100);
             return "";
         }
